@@ -82,7 +82,11 @@ internal static class Program
         {
             var process = Process.GetProcessById(pid);
             Log("Waiting for app process " + pid + " to exit.");
-            if (!process.WaitForExit(90000))
+            // Polls HasExited: under Mono, WaitForExit(ms) on a process that is not this one's child
+            // returns false at once.
+            var waitUntil = DateTime.UtcNow.AddMilliseconds(90000);
+            while (!process.HasExited && DateTime.UtcNow < waitUntil) Thread.Sleep(200);
+            if (!process.HasExited)
             {
                 Log("App process did not exit within timeout; killing it to safely apply update.");
                 try
