@@ -148,27 +148,9 @@ internal static class DeviceKeyManager
 
     private static byte[] Dpapi(byte[] data, byte[] entropy, bool protect)
     {
-        DATA_BLOB inBlob = ToBlob(data), entBlob = ToBlob(entropy), outBlob = new();
-        try
-        {
-            // Protection uses the machine scope and unprotection passes no scope flag;
-            // UI_FORBIDDEN makes DPAPI fail instead of prompting.
-            bool ok = protect
-                ? CryptProtectData(ref inBlob, "CymeZo Device Signing Key", ref entBlob, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_LOCAL_MACHINE | CRYPTPROTECT_UI_FORBIDDEN, out outBlob)
-                : CryptUnprotectData(ref inBlob, IntPtr.Zero, ref entBlob, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, out outBlob);
-            // GetLastWin32Error is read right after the call, before any other call can overwrite
-            // it.
-            if (!ok) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
-            byte[] result = new byte[outBlob.cbData]; Marshal.Copy(outBlob.pbData, result, 0, result.Length); return result;
-        }
-        finally
-        {
-            // DPAPI output must be freed with LocalFree, while input blobs came from AllocHGlobal
-            // and use FreeHGlobal.
-            if (outBlob.pbData != IntPtr.Zero) LocalFree(outBlob.pbData);
-            if (inBlob.pbData != IntPtr.Zero) Marshal.FreeHGlobal(inBlob.pbData);
-            if (entBlob.pbData != IntPtr.Zero) Marshal.FreeHGlobal(entBlob.pbData);
-        }
+        // ProtectedData is the same machine-scope DPAPI on Windows and is managed under Mono,
+        // where Crypt32.dll does not exist.
+        return protect ? ProtectedData.Protect(data, entropy, DataProtectionScope.LocalMachine) : ProtectedData.Unprotect(data, entropy, DataProtectionScope.LocalMachine);
     }
 
     private static DATA_BLOB ToBlob(byte[] data)

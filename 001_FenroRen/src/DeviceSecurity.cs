@@ -193,29 +193,9 @@ internal static class DeviceSecurity
 
     private static byte[] Dpapi(byte[] data, byte[] entropy, bool protect)
     {
-        var input = ToBlob(data);
-        var ent = ToBlob(entropy);
-        DATA_BLOB output = default;
-        try
-        {
-            var flags = CRYPTPROTECT_LOCAL_MACHINE | CRYPTPROTECT_UI_FORBIDDEN;
-            var ok = protect
-                ? CryptProtectData(ref input, "CymeZo", ref ent, IntPtr.Zero, IntPtr.Zero, flags, out output)
-                : CryptUnprotectData(ref input, IntPtr.Zero, ref ent, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, out output);
-            if (!ok) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
-            try
-            {
-                var bytes = new byte[output.cbData];
-                Marshal.Copy(output.pbData, bytes, 0, bytes.Length);
-                return bytes;
-            }
-            finally { if (output.pbData != IntPtr.Zero) LocalFree(output.pbData); }
-        }
-        finally
-        {
-            if (input.pbData != IntPtr.Zero) Marshal.FreeHGlobal(input.pbData);
-            if (ent.pbData != IntPtr.Zero) Marshal.FreeHGlobal(ent.pbData);
-        }
+        // ProtectedData is the same machine-scope DPAPI on Windows and is managed under Mono,
+        // where Crypt32.dll does not exist.
+        return protect ? ProtectedData.Protect(data, entropy, DataProtectionScope.LocalMachine) : ProtectedData.Unprotect(data, entropy, DataProtectionScope.LocalMachine);
     }
 
     private static DATA_BLOB ToBlob(byte[] data)

@@ -620,7 +620,7 @@ public sealed class OnlineService
                         active = false,
                         blocked = true,
                         requiresActivation = missingMsg,
-                        blockReason = state,
+                        reason = state,
                         bookId = target.TargetId,
                         book = target.Title,
                         expiresAt = target.ExpiresAt,
@@ -634,7 +634,7 @@ public sealed class OnlineService
 
         var cfg = ReadActivationConfig();
         if (string.IsNullOrWhiteSpace(cfg.ServerUrl))
-            return new { ok = false, active = false, blocked = true, blockReason = "serverNotConfigured", message = "The online activation server is not configured. Please contact CymeZo support." };
+            return new { ok = false, active = false, blocked = true, reason = "serverNotConfigured", message = "The online activation server is not configured. Please contact CymeZo support." };
 
         Exception? lastError = null;
         for (var attempt = 1; attempt <= 3; attempt++)
@@ -673,7 +673,7 @@ public sealed class OnlineService
                             var clockDifference = TimeSpan.Zero;
                             if (!TrustedTime.IsDeviceClockAccurate(secureResponse.ServerUtc, out clockDifference))
                             {
-                                return new { ok = false, active = false, blocked = true, blockReason = "clockIncorrect", bookId = target.TargetId, book = target.Title, secondsOut = (long)clockDifference.TotalSeconds, message = "The device date or time is incorrect. Correct Windows date and time, then click Check Activation Now again." };
+                                return new { ok = false, active = false, blocked = true, reason = "clockIncorrect", bookId = target.TargetId, book = target.Title, secondsOut = (long)clockDifference.TotalSeconds, message = "The device date or time is incorrect. Correct Windows date and time, then click Check Activation Now again." };
                             }
 
                             // Only non-tampering semantic server responses may advance or persist the mandatory-check watermark.
@@ -689,7 +689,7 @@ public sealed class OnlineService
                             var revoked = string.Equals(currentState, "revoked", StringComparison.OrdinalIgnoreCase)
                                           || (TryFindBoolRecursive(root, new[] { "revoked", "licenceRevoked", "licenseRevoked", "isRevoked" }, out var isRevoked) && isRevoked);
                             if (blocked)
-                                return new { ok = false, active = false, blocked = true, blockReason = "blocked", bookId = target.TargetId, book = target.Title, message = "This device has been blocked by CymeZo. The program cannot be used on this device." };
+                                return new { ok = false, active = false, blocked = true, reason = "blocked", bookId = target.TargetId, book = target.Title, message = "This device has been blocked by CymeZo. The program cannot be used on this device." };
 
                             if (revoked)
                             {
@@ -799,7 +799,7 @@ public sealed class OnlineService
                         active = false,
                         blocked = true,
                         requiresActivation = true,
-                        blockReason = "noCurrentServerActivation",
+                        reason = "noCurrentServerActivation",
                         importedBooks = targets.Count,
                         activeBooks = activeCount,
                         syncedLicences = syncedLicences,
@@ -837,7 +837,7 @@ public sealed class OnlineService
             }
         }
 
-        return new { ok=false, active=false, blocked=true, blockReason="offline", message="Unable to verify your activation. Connect this device to the Internet, then click Check Activation Now.", error=lastError?.Message ?? "Activation server could not be reached." };
+        return new { ok=false, active=false, blocked=true, reason="offline", message="Unable to verify your activation. Connect this device to the Internet, then click Check Activation Now.", error=lastError?.Message ?? "Activation server could not be reached." };
     }
 
     private static bool IsServerResetDeviceKeyMissingError(Exception ex)

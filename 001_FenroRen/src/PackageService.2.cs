@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
-using BL = FenroRenBootstrap.BootstrapLog;
 
 namespace FenroRen;
 

@@ -97,6 +97,37 @@ public string BuildOfflineMediaScript(string bookId)
       bar.appendChild(btn);bar.appendChild(rew);bar.appendChild(track);bar.appendChild(fwd);bar.appendChild(t);bar.appendChild(mute);bar.appendChild(voltrack);bar.appendChild(full);box.appendChild(v);box.appendChild(bar);loadAudioState();markActivity();setTimeout(function(){try{v.play();}catch(_){} sync();markActivity();},200); return box;
     }
 
+    function makeOverlay(id,bg){
+      let ov=document.getElementById(id); if(ov)return ov;
+      ov=document.createElement('div'); ov.id=id; ov.style.cssText='position:fixed;inset:0;z-index:2147483647;display:none;align-items:center;justify-content:center;background:'+bg+';';
+      let close=document.createElement('button'); close.type='button'; close.textContent='✕'; close.title='Close'; close.style.cssText='position:absolute;top:12px;right:12px;z-index:10;width:42px;height:42px;border:0;border-radius:50%;background:rgba(255,255,255,.18);color:#fff;font-size:20px;cursor:pointer;';
+      close.onclick=function(e){try{e.preventDefault();e.stopPropagation();}catch(_){} ov.querySelectorAll('video,audio').forEach(function(m){try{m.pause();m.removeAttribute('src');m.load();}catch(_){}}); Array.from(ov.children).forEach(x=>{if(x!==close)x.remove();}); ov.style.display='none';};
+      ov.addEventListener('contextmenu',function(e){e.preventDefault();return false;},true);
+      ov.appendChild(close); (document.body||document.documentElement).appendChild(ov); return ov;
+    }
+    function makeAudio(src){
+      let box=document.createElement('div'); box.style.cssText='position:relative;width:560px;max-width:92vw;display:flex;align-items:center;gap:10px;padding:18px 16px;box-sizing:border-box;border-radius:10px;background:rgba(20,20,20,.96);box-shadow:0 8px 30px rgba(0,0,0,.5);';
+      let a=document.createElement('audio'); a.src=src; a.controls=false; a.autoplay=true; a.preload='metadata'; a.setAttribute('controlsList','nodownload noplaybackrate');
+      a.oncontextmenu=function(e){try{e.preventDefault();}catch(_){} return false;};
+      function makeBtn(txt){let b=document.createElement('button'); b.type='button'; b.textContent=txt; b.style.cssText='height:34px;min-width:42px;border:0;border-radius:4px;background:rgba(255,255,255,.18);color:#fff;font-size:16px;cursor:pointer;'; return b;}
+      let btn=makeBtn('❚❚'); let rew=makeBtn('-10s'); let fwd=makeBtn('+10s'); let mute=makeBtn('🔊'); mute.title='Mute / Unmute';
+      let track=document.createElement('div'); track.title='Seek'; track.style.cssText='position:relative;flex:1;height:22px;border-radius:20px;background:rgba(255,255,255,.28);cursor:pointer;';
+      let fill=document.createElement('div'); fill.style.cssText='position:absolute;left:0;top:0;bottom:0;width:0%;border-radius:20px;background:#fff;';
+      track.appendChild(fill);
+      let t=document.createElement('div'); t.textContent='0:00 / 0:00'; t.style.cssText='min-width:96px;color:#fff;font:14px Arial;text-align:right';
+      function fmt(s){s=isFinite(s)?Math.max(0,s):0;let m=Math.floor(s/60),x=Math.floor(s%60);return m+':'+(x<10?'0':'')+x;}
+      function dur(){return isFinite(a.duration)&&a.duration>0?a.duration:0;}
+      function sync(){let d=dur(),c=a.currentTime||0; fill.style.width=(d?c/d*100:0)+'%'; t.textContent=fmt(c)+' / '+fmt(d); btn.textContent=a.paused?'▶':'❚❚'; mute.textContent=a.muted?'🔇':'🔊';}
+      function seekBy(sec){let d=dur(); if(!d)return; try{a.currentTime=Math.max(0,Math.min(d,(a.currentTime||0)+sec));}catch(_){} sync();}
+      btn.onclick=function(e){try{e.preventDefault();}catch(_){} if(a.paused)a.play(); else a.pause(); sync();};
+      rew.onclick=function(e){try{e.preventDefault();}catch(_){} seekBy(-10);}; fwd.onclick=function(e){try{e.preventDefault();}catch(_){} seekBy(10);};
+      mute.onclick=function(e){try{e.preventDefault();}catch(_){} a.muted=!a.muted; sync();};
+      track.addEventListener('click',function(e){let d=dur(); if(!d)return; let r=track.getBoundingClientRect(); try{a.currentTime=Math.max(0,Math.min(1,(e.clientX-r.left)/(r.width||1)))*d;}catch(_){} sync();},true);
+      ['timeupdate','loadedmetadata','durationchange','play','pause','ended','seeked','volumechange'].forEach(function(n){a.addEventListener(n,sync);});
+      box.addEventListener('contextmenu',function(e){e.preventDefault();return false;},true);
+      box.appendChild(a);box.appendChild(btn);box.appendChild(rew);box.appendChild(track);box.appendChild(fwd);box.appendChild(t);box.appendChild(mute);setTimeout(function(){try{a.play();}catch(_){} sync();},200); return box;
+    }
+
     function showVideo(src){let ov=makeOverlay('cymezo-offline-video-overlay','rgba(0,0,0,.94)'); Array.from(ov.children).forEach(x=>{if(x.tagName!=='BUTTON')x.remove();}); ov.appendChild(makeVideo(src)); ov.style.display='flex';}
     function showAudio(src){let ov=makeOverlay('cymezo-offline-audio-overlay','rgba(0,0,0,.72)'); Array.from(ov.children).forEach(x=>{if(x.tagName!=='BUTTON')x.remove();}); ov.appendChild(makeAudio(src)); ov.style.display='flex';}
     window.__CymeZoPlayOfflineAudio=function(src){showAudio(src);};

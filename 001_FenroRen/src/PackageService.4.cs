@@ -143,6 +143,12 @@ public sealed partial class PackageService
     private IEnumerable<KeyValuePair<string, string>> ReadVideoEntriesFromProtectedPack(string packFile, string packId)
     {
         var result = new List<KeyValuePair<string, string>>();
+        // AddVideoPackUrl does the work; this pack's file and id reach it through its state.
+        void AddVideoEntryKey(string id, string rel, List<KeyValuePair<string, string>> result)
+        {
+            var state = new VideoPackUrlState { owner = this, packFile = packFile, packId = packId, result = result };
+            AddVideoPackUrl(id, rel, ref state);
+        }
         // P2 is tried first.
         if (ProtectedVideoPack2Reader.IsPpVideoPack2(packFile))
             return ProtectedVideoPack2Reader.EnumerateMappings(packFile, packId, ReadEmbeddedPrivateKeyPem);
