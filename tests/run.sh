@@ -17,4 +17,10 @@ for _ in $(seq 50); do curl -sf -o /dev/null http://127.0.0.1:8765/api/time && b
 # Its start line must be in its log: a server left from another run, holding the port, answers too.
 grep -q "serving" "$server_log" || { echo "LibraryServer did not start:" >&2; cat "$server_log" >&2; exit 1; }
 echo "LibraryServer log: $server_log"
-xvfb-run -a mono "$runner" tests/FenroRen.Tests/bin/Release/net48/FenroRen.Tests.dll -noshadow
+results="$(mktemp)"
+status=0
+xvfb-run -a mono "$runner" tests/FenroRen.Tests/bin/Release/net48/FenroRen.Tests.dll -noshadow | tee "$results" || status=$?
+# The runner's totals as one plain closing line.
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$results" \
+  | while read -r total errors failed skipped; do echo "$((total - errors - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"; done
+exit $status
