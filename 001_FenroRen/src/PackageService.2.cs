@@ -219,17 +219,26 @@ public sealed partial class PackageService
             try
             {
             using var z = ZipFile.OpenRead(work);
-            var entry = z.GetEntry("manifest.json");
-            if (entry == null) return 0;
-            using var s = entry.Open();
-            using var doc = JsonDocument.Parse(s);
-            if (doc.RootElement.TryGetProperty("videos", out var videos) && videos.ValueKind == JsonValueKind.Array) return videos.GetArrayLength();
-            // The videos array takes precedence over videoCount when both are present.
-            if (doc.RootElement.TryGetProperty("videoCount", out var c) && c.TryGetInt32(out var count)) return count;
+            return CountManifestVideos(z);
             }
             finally { if (deleteTemp) TryDelete(work); }
         }
         catch { }
+        return 0;
+    }
+
+    /// <summary>
+    /// The video count a pack's manifest gives; 0 for a pack without a manifest.
+    /// </summary>
+    private static int CountManifestVideos(ZipArchive z)
+    {
+        var entry = z.GetEntry("manifest.json");
+        if (entry == null) return 0;
+        using var s = entry.Open();
+        using var doc = JsonDocument.Parse(s);
+        if (doc.RootElement.TryGetProperty("videos", out var videos) && videos.ValueKind == JsonValueKind.Array) return videos.GetArrayLength();
+        // The videos array takes precedence over videoCount when both are present.
+        if (doc.RootElement.TryGetProperty("videoCount", out var c) && c.TryGetInt32(out var count)) return count;
         return 0;
     }
 
@@ -543,7 +552,7 @@ public sealed partial class PackageService
         catch { return false; }
     }
 
-    private CoreWebView2WebResourceResponse CreateVideoBytesWebResourceResponse(CoreWebView2Environment env, byte[] bytes, string? rangeHeader)
+    private CoreWebView2WebResourceResponse CreateVideoBytesWebResourceResponse(CoreWebView2Environment env, byte[] bytes, string? rangeHeader, string contentType = "video/mp4")
     {
         long total = bytes.Length;
         var isRange = TryParseRangeHeader(rangeHeader, total, out var start, out var end);
@@ -555,7 +564,7 @@ public sealed partial class PackageService
         int statusCode = isRange ? 206 : 200;
         string reason = isRange ? "Partial Content" : "OK";
         string headers =
-            "Content-Type: video/mp4\r\n" +
+            "Content-Type: " + contentType + "\r\n" +
             "Access-Control-Allow-Origin: *\r\n" +
             "Cache-Control: no-store\r\n" +
             "Accept-Ranges: bytes\r\n" +

@@ -156,53 +156,61 @@ public sealed partial class PackageService
         try
         {
             using var zip = OpenProtectedVideoZipArchive(packFile, packId);
-
-            var manifest = zip.GetEntry("manifest.json");
-            if (manifest == null)
-            {
-                // Falls back to a normalized-path search for packs whose manifest entry has a
-                // leading folder or backslashes.
-                manifest = zip.Entries.FirstOrDefault(e => string.Equals(NormalizeZipEntryPath(e.FullName), "manifest.json", StringComparison.OrdinalIgnoreCase));
-            }
-            if (manifest != null)
-            {
-                using var ms = manifest.Open();
-                using var doc = JsonDocument.Parse(ms);
-                foreach (var arr in new[] { "videos", "items" })
-                {
-                    if (doc.RootElement.TryGetProperty(arr, out var items) && items.ValueKind == JsonValueKind.Array)
-                    {
-                        foreach (var it in items.EnumerateArray())
-                        {
-                            var vimeoId = FirstJsonString(it, "vimeoId", "videoId", "id", "vimeo", "sourceId");
-                            var entry = FirstJsonString(it, "entry", "file", "path", "src", "mp4", "fileName", "localFile");
-                            // Without an explicit id, a 6–12 digit run in the entry name is used.
-                            // For example, "videos/123456789_hd.mp4" gives "123456789".
-                            if (string.IsNullOrWhiteSpace(vimeoId)) vimeoId = ExtractDigits(entry);
-                            AddVideoEntryKey(vimeoId, entry, result);
-                            // Also registers the bare file name under videos/, for manifests whose
-                            // paths do not match the zip layout.
-                            if (!string.IsNullOrWhiteSpace(entry)) AddVideoEntryKey(vimeoId, "videos/" + Path.GetFileName(entry), result);
-                        }
-                    }
-                }
-            }
-
-            // Any .mp4 with a digit run in its name is mapped even without a manifest, so packs
-            // without a manifest.json still play.
-            foreach (var e in zip.Entries)
-            {
-                var full = NormalizeZipEntryPath(e.FullName);
-                if (!full.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)) continue;
-                var vimeoId = ExtractDigits(Path.GetFileNameWithoutExtension(full));
-                if (!string.IsNullOrWhiteSpace(vimeoId)) AddVideoEntryKey(vimeoId, full, result);
-            }
+            MapVideoPackEntries(zip, (id, rel) => AddVideoEntryKey(id, rel, result));
         }
         catch
         {
             // Return whatever mappings were read before a malformed/timeout edge case.
         }
         return result;
+    }
+
+    /// <summary>
+    /// The mapping rules of a video pack ZIP, however the pack is wrapped: each manifest item and
+    /// each digit-named .mp4 is handed to add as (video id, entry path).
+    /// </summary>
+    private static void MapVideoPackEntries(ZipArchive zip, Action<string, string> add)
+    {
+        var manifest = zip.GetEntry("manifest.json");
+        if (manifest == null)
+        {
+            // Falls back to a normalized-path search for packs whose manifest entry has a
+            // leading folder or backslashes.
+            manifest = zip.Entries.FirstOrDefault(e => string.Equals(NormalizeZipEntryPath(e.FullName), "manifest.json", StringComparison.OrdinalIgnoreCase));
+        }
+        if (manifest != null)
+        {
+            using var ms = manifest.Open();
+            using var doc = JsonDocument.Parse(ms);
+            foreach (var arr in new[] { "videos", "items" })
+            {
+                if (doc.RootElement.TryGetProperty(arr, out var items) && items.ValueKind == JsonValueKind.Array)
+                {
+                    foreach (var it in items.EnumerateArray())
+                    {
+                        var vimeoId = FirstJsonString(it, "vimeoId", "videoId", "id", "vimeo", "sourceId");
+                        var entry = FirstJsonString(it, "entry", "file", "path", "src", "mp4", "fileName", "localFile");
+                        // Without an explicit id, a 6–12 digit run in the entry name is used.
+                        // For example, "videos/123456789_hd.mp4" gives "123456789".
+                        if (string.IsNullOrWhiteSpace(vimeoId)) vimeoId = ExtractDigits(entry);
+                        add(vimeoId, entry);
+                        // Also registers the bare file name under videos/, for manifests whose
+                        // paths do not match the zip layout.
+                        if (!string.IsNullOrWhiteSpace(entry)) add(vimeoId, "videos/" + Path.GetFileName(entry));
+                    }
+                }
+            }
+        }
+
+        // Any .mp4 with a digit run in its name is mapped even without a manifest, so packs
+        // without a manifest.json still play.
+        foreach (var e in zip.Entries)
+        {
+            var full = NormalizeZipEntryPath(e.FullName);
+            if (!full.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)) continue;
+            var vimeoId = ExtractDigits(Path.GetFileNameWithoutExtension(full));
+            if (!string.IsNullOrWhiteSpace(vimeoId)) add(vimeoId, full);
+        }
     }
 
     private static string FirstJsonString(JsonElement e, params string[] names)

@@ -239,10 +239,13 @@ public sealed partial class PackageService
         if (string.IsNullOrWhiteSpace(rel) || !VideoPackEntryExists(a.packFile, a.packId, rel)) return;
         // Each path segment is escaped separately so the "/" separators survive. Example: pack "p
         // 1", rel "a b/c.mp4" gives ".../p%201/a%20b/c.mp4".
-        var firstUrl = "https://cymezo-offline-video.local/" + Uri.EscapeDataString(a.packId) + "/" + string.Join("/", rel.Split('/').Select(Uri.EscapeDataString));
+        var firstUrl = OfflineVideoUrl(a.packId, rel);
         a.result.Add(new KeyValuePair<string,string>(id.Trim(), firstUrl));
         a.result.Add(new KeyValuePair<string,string>("vimeo:" + id.Trim(), firstUrl));
     }
+
+    private static string OfflineVideoUrl(string packId, string rel) =>
+        "https://cymezo-offline-video.local/" + Uri.EscapeDataString(packId) + "/" + string.Join("/", rel.Split('/').Select(Uri.EscapeDataString));
 
     private sealed class VideoPackMemoryRecord
     {

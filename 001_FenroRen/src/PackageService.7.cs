@@ -219,7 +219,7 @@ public sealed partial class PackageService
             var path = item == null ? "" : ResolveStoredAudioPath(parts[0], item);
             if (path.Length == 0 || !File.Exists(path))
                 return env.CreateWebResourceResponse(new MemoryStream(Array.Empty<byte>()), 404, "Not Found", "Cache-Control: no-store");
-            return CreateMediaBytesWebResourceResponse(env, ReadStoredAudioBytes(path, parts[0]), rangeHeader, AudioContentType(parts[1]));
+            return CreateVideoBytesWebResourceResponse(env, ReadStoredAudioBytes(path, parts[0]), rangeHeader, AudioContentType(parts[1]));
         }
         catch
         {
@@ -414,23 +414,5 @@ input[type=range]{accent-color:#fff;cursor:pointer}
         int offset = magic.Length + 16;
         using var dec = aes.CreateDecryptor();
         return dec.TransformFinalBlock(all, offset, all.Length - offset);
-    }
-
-    /// <summary>CreateVideoBytesWebResourceResponse with the content type given, for audio.</summary>
-    private static CoreWebView2WebResourceResponse CreateMediaBytesWebResourceResponse(CoreWebView2Environment env, byte[] bytes, string? rangeHeader, string contentType)
-    {
-        long total = bytes.Length;
-        var isRange = TryParseRangeHeader(rangeHeader, total, out var start, out var end);
-        var length = (int)(end - start + 1);
-        var slice = new byte[length];
-        Buffer.BlockCopy(bytes, (int)start, slice, 0, length);
-        string headers =
-            "Content-Type: " + contentType + "\r\n" +
-            "Access-Control-Allow-Origin: *\r\n" +
-            "Cache-Control: no-store\r\n" +
-            "Accept-Ranges: bytes\r\n" +
-            "Content-Length: " + length;
-        if (isRange) headers += "\r\nContent-Range: bytes " + start + "-" + end + "/" + total;
-        return env.CreateWebResourceResponse(new MemoryStream(slice, false), isRange ? 206 : 200, isRange ? "Partial Content" : "OK", headers);
     }
 }

@@ -41,8 +41,7 @@ public sealed partial class PackageService
         }
 
         /// <summary>
-        /// The rule of CountPackVideos: the "videos" array's length before "videoCount", and 0 for
-        /// a pack without a manifest.
+        /// The count of CountPackVideos, taken from the pack's manifest.
         /// </summary>
         public static bool TryCountVideos(string file, string packId, Func<string> privateKeyPem, out int count)
         {
@@ -50,12 +49,7 @@ public sealed partial class PackageService
             try
             {
                 using var zip = OpenZip(file, privateKeyPem);
-                var manifest = FindZipEntry(zip, "manifest.json");
-                if (manifest == null) return true;
-                using var s = manifest.Open();
-                using var doc = JsonDocument.Parse(s);
-                if (doc.RootElement.TryGetProperty("videos", out var videos) && videos.ValueKind == JsonValueKind.Array) count = videos.GetArrayLength();
-                else if (doc.RootElement.TryGetProperty("videoCount", out var c) && c.TryGetInt32(out var n)) count = n;
+                count = CountManifestVideos(zip);
                 return true;
             }
             catch { count = 0; return false; }
@@ -89,9 +83,9 @@ public sealed partial class PackageService
         }
 
         /// <summary>
-        /// The manifest rules of ReadVideoEntriesFromProtectedPack and the URL form of
-        /// AddVideoPackUrl, with the entries looked up in the pack already open. Built in full
-        /// before it is returned, so enumerating it cannot throw.
+        /// The pack mapping rules and local URLs of the other packs, with the entries looked up in
+        /// the pack already open. Built in full before it is returned, so enumerating it cannot
+        /// throw.
         /// </summary>
         public static IEnumerable<KeyValuePair<string, string>> EnumerateMappings(string file, string packId, Func<string> privateKeyPem)
         {
@@ -99,41 +93,14 @@ public sealed partial class PackageService
             try
             {
                 using var zip = OpenZip(file, privateKeyPem);
-                void Add(string id, string rel)
+                MapVideoPackEntries(zip, (id, rel) =>
                 {
                     rel = NormalizeZipEntryPath(rel);
                     if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(rel) || FindZipEntry(zip, rel) == null) return;
-                    var url = "https://cymezo-offline-video.local/" + Uri.EscapeDataString(packId) + "/" + string.Join("/", rel.Split('/').Select(Uri.EscapeDataString));
+                    var url = OfflineVideoUrl(packId, rel);
                     result.Add(new KeyValuePair<string, string>(id.Trim(), url));
                     result.Add(new KeyValuePair<string, string>("vimeo:" + id.Trim(), url));
-                }
-
-                var manifest = FindZipEntry(zip, "manifest.json");
-                if (manifest != null)
-                {
-                    using var ms = manifest.Open();
-                    using var doc = JsonDocument.Parse(ms);
-                    foreach (var arr in new[] { "videos", "items" })
-                    {
-                        if (!doc.RootElement.TryGetProperty(arr, out var items) || items.ValueKind != JsonValueKind.Array) continue;
-                        foreach (var it in items.EnumerateArray())
-                        {
-                            var vimeoId = FirstJsonString(it, "vimeoId", "videoId", "id", "vimeo", "sourceId");
-                            var entry = FirstJsonString(it, "entry", "file", "path", "src", "mp4", "fileName", "localFile");
-                            if (string.IsNullOrWhiteSpace(vimeoId)) vimeoId = ExtractDigits(entry);
-                            Add(vimeoId, entry);
-                            if (!string.IsNullOrWhiteSpace(entry)) Add(vimeoId, "videos/" + Path.GetFileName(entry));
-                        }
-                    }
-                }
-
-                foreach (var e in zip.Entries)
-                {
-                    var full = NormalizeZipEntryPath(e.FullName);
-                    if (!full.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)) continue;
-                    var vimeoId = ExtractDigits(Path.GetFileNameWithoutExtension(full));
-                    if (!string.IsNullOrWhiteSpace(vimeoId)) Add(vimeoId, full);
-                }
+                });
             }
             catch { result.Clear(); }
             return result;
