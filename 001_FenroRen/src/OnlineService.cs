@@ -588,7 +588,7 @@ public sealed class OnlineService
                 };
             }
 
-            return new { ok = true, active = true, blocked = false, importedBooks = 0, date = TrustedTime.UtcNow.ToString("o"), message = "Activation server reached and device entitlements synced." };
+            return new { ok = true, verified = true, active = true, blocked = false, importedBooks = 0, date = TrustedTime.UtcNow.ToString("o"), message = "Activation server reached and device entitlements synced." };
         }
 
         foreach (var target in targets)

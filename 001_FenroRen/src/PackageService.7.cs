@@ -30,6 +30,7 @@ public sealed partial class PackageService
 
     public object AudioScan(string bookId)
     {
+        if (!IsActiveObject(Status(bookId))) return new { ok = false, expired = true, status = Status(bookId) };
         try
         {
             var folder = ExtractBook(bookId);
@@ -66,6 +67,7 @@ public sealed partial class PackageService
 
     public async Task<object> AudioDownloadAsync(string bookId, Action<object>? progress = null)
     {
+        if (!IsActiveObject(Status(bookId))) return new { ok = false, expired = true, status = Status(bookId) };
         try
         {
             var manifest = ReadAudioManifest(bookId);

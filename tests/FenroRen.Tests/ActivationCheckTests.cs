@@ -6,18 +6,18 @@ using System.Text.Json;
 namespace FenroRen.Tests;
 
 /// <summary>
-/// A manual "Check Activation Now" through MainForm with one imported, unactivated book: how the
-/// form reads the activation server's answer.
+/// A manual "Check Activation Now" through MainForm, with one imported, unactivated book unless a
+/// test says otherwise: how the form reads the activation server's answer.
 /// </summary>
 public class ActivationCheckTests
 {
     private static readonly string ConfigFile = Path.Combine(TestKit.ProgramFolder, "online_activation_config.json");
 
-    private static async Task<(JsonElement Result, MainForm Form, PackageService Packages)> CheckNow(string? serverUrl = null)
+    private static async Task<(JsonElement Result, MainForm Form, PackageService Packages)> CheckNow(string? serverUrl = null, bool withBook = true)
     {
         TestKit.FreshAppData();
         var packages = new PackageService(TestKit.ProgramFolder);
-        packages.ImportBook(TestKit.MakeBook(TestKit.TempFolder(), "MATH5-SB", "Maths 5"));
+        if (withBook) packages.ImportBook(TestKit.MakeBook(TestKit.TempFolder(), "MATH5-SB", "Maths 5"));
         var shipped = File.ReadAllText(ConfigFile);
         if (serverUrl != null) File.WriteAllText(ConfigFile, JsonSerializer.Serialize(new { pairingServerUrl = serverUrl, pollIntervalSeconds = 5 }));
         try
@@ -65,6 +65,16 @@ public class ActivationCheckTests
         Assert.True(form.ProtectedAccessAllowed);
         Assert.False(form.ActivationLocked);
         Assert.Contains("\"active\":false", JsonSerializer.Serialize(packages.Status("MATH5-SB")));
+    }
+
+    [Fact]
+    public async Task WithNoBookTheReachedServerLeavesTheReaderUnlocked()
+    {
+        var (_, form, _) = await CheckNow(withBook: false);
+
+        // A device with no licences stays usable, e.g. for a manual install.
+        Assert.True(form.ProtectedAccessAllowed);
+        Assert.False(form.ActivationLocked);
     }
 
     [Fact]

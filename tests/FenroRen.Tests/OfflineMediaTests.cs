@@ -55,13 +55,19 @@ public class OfflineMediaTests
             }
         });
         var host = $"http://127.0.0.1:{port}/audio/";
-        var (packages, _) = ExtractedBook("t6audio", new()
+        TestKit.FreshAppData();
+        var packages = new PackageService(TestKit.ProgramFolder);
+        packages.ImportBook(TestKit.MakeBook(TestKit.TempFolder(), "t6audio", "Book", new Dictionary<string, string>
         {
             ["index.html"] = $"<html><body><a href=\"{host}one.mp3\">Listen</a><script src=\"player.js\"></script></body></html>",
             // A JS string with escaped slashes, as bundlers write them.
             ["player.js"] = "var track = \"" + host.Replace("/", "\\/") + "two.mp3\";",
-        });
+        }));
 
+        // With no licence the book is neither scanned nor decrypted to disk.
+        Assert.True(J(packages.AudioScan("t6audio")).GetProperty("expired").GetBoolean());
+        Assert.False(Directory.Exists(Path.Combine(AppPaths.Runtime, "t6audio")));
+        packages.SaveOnlineLicenceForBook("t6audio", "CODE-1", TrustedTime.UtcNow.AddDays(30));
         Assert.Equal(2, J(packages.AudioScan("t6audio")).GetProperty("found").GetInt32());
         var progress = new List<object>();
         Assert.Equal(2, J(await packages.AudioDownloadAsync("t6audio", progress.Add)).GetProperty("downloaded").GetInt32());
