@@ -30,7 +30,7 @@ public sealed class OnlineService
             var url = JoinUrl(cfg.BaseUrl, cfg.CatalogPath);
             var json = await _http.GetStringAsync(CacheBust(url));
             using var doc = JsonDocument.Parse(json);
-            var catalogClone = JsonDocument.Parse(json).RootElement.Clone();
+            var catalogClone = doc.RootElement.Clone();
             TrySaveCatalogCacheAndReconcile(json, catalogClone, cfg.BaseUrl);
             return new { ok = true, baseUrl = cfg.BaseUrl, catalog = catalogClone };
         }
@@ -311,6 +311,7 @@ public sealed class OnlineService
         if (!res.IsSuccessStatusCode || (doc.RootElement.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False))
         {
             var err = doc.RootElement.TryGetProperty("error", out var e) ? e.GetString() : "Server error.";
+            doc.Dispose();
             throw new InvalidOperationException(err ?? "Server error.");
         }
         return doc;
@@ -333,6 +334,7 @@ public sealed class OnlineService
         if (!res.IsSuccessStatusCode || (doc.RootElement.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False))
         {
             var err = doc.RootElement.TryGetProperty("error", out var e) ? e.GetString() : "Server error.";
+            doc.Dispose();
             throw new InvalidOperationException(err ?? "Server error.");
         }
 

@@ -44,10 +44,10 @@ public sealed partial class PackageService
             {
                 hasOfflinePacket = true,
                 hasVideos = true,
-                videoCount = imported,
+                videoCount = Math.Max(total, imported),
                 importedCount = imported,
                 packId = Path.GetFileNameWithoutExtension(local),
-                status = "Offline videos: " + imported + " / " + imported + " imported"
+                status = "Offline videos: " + imported + " / " + Math.Max(total, imported) + " imported"
             };
         }
         catch (Exception ex)
@@ -80,10 +80,10 @@ public sealed partial class PackageService
                 foreach (var pack in Directory.GetFiles(AppPaths.OfflineVideos, "*.ppvpack"))
                 {
                     var packBase = Path.GetFileNameWithoutExtension(pack);
-                    // The prefix test works in both directions. For example, the candidate
-                    // "ABC-VIDEOS" matches a pack named "ABC". The first matching file in
-                    // directory order wins.
-                    if (candidates.Any(c => string.Equals(c, packBase, StringComparison.OrdinalIgnoreCase) || c.StartsWith(packBase, StringComparison.OrdinalIgnoreCase) || packBase.StartsWith(c, StringComparison.OrdinalIgnoreCase))) return pack;
+                    // A candidate may extend the pack's name: the candidate "ABC-VIDEOS" matches a
+                    // pack named "ABC". A longer pack name is another book's pack ("ABC-WB" is not
+                    // "ABC"'s). The first matching file in directory order wins.
+                    if (candidates.Any(c => string.Equals(c, packBase, StringComparison.OrdinalIgnoreCase) || c.StartsWith(packBase, StringComparison.OrdinalIgnoreCase))) return pack;
                     try
                     {
                         bool deleteTemp;
@@ -361,10 +361,14 @@ public sealed partial class PackageService
 
         // A unique name per call, so concurrent reads never share a temp file.
         var tempZip = Path.Combine(Path.GetTempPath(), "ppvideo_" + Guid.NewGuid().ToString("N") + ".zip");
-        using (var out1 = new FileStream(tempZip, FileMode.Create, FileAccess.Write, FileShare.None))
+        try
         {
-            crypto.CopyTo(out1);
+            using (var out1 = new FileStream(tempZip, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                crypto.CopyTo(out1);
+            }
         }
+        catch { TryDelete(tempZip); throw; }
         // When this is true, the caller owns the temp file and deletes it.
         deleteTemp = true;
         return tempZip;

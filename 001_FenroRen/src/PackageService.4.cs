@@ -282,10 +282,13 @@ public sealed partial class PackageService
         // Deleting the folder only after decryption succeeds means a failed decrypt never wipes an
         // existing runtime copy. ExtractBook treats any folder with index.html as complete, so
         // stale files must not survive a re-extraction.
-        if (Directory.Exists(outDir)) Directory.Delete(outDir, true);
-        Directory.CreateDirectory(outDir);
-        ZipFile.ExtractToDirectory(zip, outDir, true);
-        try { File.Delete(zip); } catch { }
+        try
+        {
+            if (Directory.Exists(outDir)) Directory.Delete(outDir, true);
+            Directory.CreateDirectory(outDir);
+            ZipFile.ExtractToDirectory(zip, outDir, true);
+        }
+        finally { try { File.Delete(zip); } catch { } }
     }
 
     private IEnumerable<string> GamePackageCandidateIds(string bookId)
@@ -377,9 +380,9 @@ public sealed partial class PackageService
         try
         {
             var (dir, manifest) = ExtractGamesIfNeeded(bookId);
-            var game = manifest.Games.FirstOrDefault(g => string.Equals(FirstNonEmpty(g.GameId, g.Id, g.Title), gameId, StringComparison.OrdinalIgnoreCase) ||
+            var game = manifest.Games.Where((g, i) => string.Equals(FirstNonEmpty(g.GameId, g.Id, g.Title, "game_" + (i + 1)), gameId, StringComparison.OrdinalIgnoreCase) ||
                                                           string.Equals(g.Id, gameId, StringComparison.OrdinalIgnoreCase) ||
-                                                          string.Equals(g.GameId, gameId, StringComparison.OrdinalIgnoreCase));
+                                                          string.Equals(g.GameId, gameId, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             if (game == null) throw new InvalidOperationException("Game was not found inside the package.");
             var entry = game.EntryExe ?? "";
             if (string.IsNullOrWhiteSpace(entry)) throw new InvalidOperationException("Game entry EXE is missing.");
@@ -451,8 +454,8 @@ public sealed partial class PackageService
         File.WriteAllBytes(zip, plain);
         // Unlike DecryptBookToFolder, this does not clear outDir. ExtractGamesIfNeeded deletes and
         // recreates it before calling.
-        ZipFile.ExtractToDirectory(zip, outDir, true);
-        try { File.Delete(zip); } catch { }
+        try { ZipFile.ExtractToDirectory(zip, outDir, true); }
+        finally { try { File.Delete(zip); } catch { } }
     }
 
     private static void RemoveExtraMaterialsMetaForBook(string bookId)
@@ -507,16 +510,16 @@ public sealed partial class PackageService
         try { WriteLicenceDiagnostic("before-remove-book"); } catch { }
         try { File.Delete(Path.Combine(AppPaths.Books, bookId + ".ppbook")); } catch { }
         try { File.Delete(Path.Combine(AppPaths.Games, bookId + ".ppgames")); } catch { }
-        // Also removes a games package found through a manifest or subject match. For
-        // non-workbooks this can be a package shared with other books of the same subject.
-        try { var extra = FindGamesPackageForBook(bookId); if (!string.IsNullOrWhiteSpace(extra)) File.Delete(extra); } catch { }
+        // Also removes a games package found through a manifest or subject match, unless another
+        // installed book still finds the same package.
+        try { var extra = FindGamesPackageForBook(bookId); if (!string.IsNullOrWhiteSpace(extra) && !Directory.GetFiles(AppPaths.Books, "*.ppbook").Any(f => string.Equals(FindGamesPackageForBook(Path.GetFileNameWithoutExtension(f)), extra, StringComparison.OrdinalIgnoreCase))) File.Delete(extra); } catch { }
         try { Directory.Delete(Path.Combine(AppPaths.Runtime, bookId), true); } catch { }
         try { Directory.Delete(Path.Combine(AppPaths.GameRuntime, bookId), true); } catch { }
         try { Directory.Delete(Path.Combine(AppPaths.OfflineAudio, bookId), true); } catch { }
         DeleteVideoPacksForPrefix(bookId);
-        // The entitlement's video packs are deleted too, but prefix matching applies there as
-        // well.
-        if (!string.Equals(licenceTarget.Id, bookId, StringComparison.OrdinalIgnoreCase))
+        // The entitlement's video packs are deleted too, once no other installed book of the
+        // entitlement remains.
+        if (!string.Equals(licenceTarget.Id, bookId, StringComparison.OrdinalIgnoreCase) && !HasOtherLocalBooksForTarget(licenceTarget.Id, bookId))
             DeleteVideoPacksForPrefix(licenceTarget.Id);
         RemoveOnlineMeta(bookId);
         RemoveExtraMaterialsMetaForBook(bookId);
@@ -586,17 +589,22 @@ public sealed partial class PackageService
         }
     }
 
-    private static void DeleteVideoPacksForPrefix(string prefix)
+    private void DeleteVideoPacksForPrefix(string prefix)
     {
         if (string.IsNullOrWhiteSpace(prefix)) return;
         try
         {
+            var installed = Directory.GetFiles(AppPaths.Books, "*.ppbook").Select(Path.GetFileNameWithoutExtension).SelectMany(b => new[] { b, LicenceTargetForBook(b).Id }).ToList();
             foreach (var file in Directory.GetFiles(AppPaths.OfflineVideos, "*.ppvpack"))
             {
                 var name = Path.GetFileNameWithoutExtension(file);
                 var sameFolder =
                     name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ||
                     prefix.StartsWith(name, StringComparison.OrdinalIgnoreCase);
+                // A pack whose name is as near to another installed book's id or licence target is
+                // that book's ("a1-wb" stays when "a1" is removed, "a1" when "a1-wb" is, and the
+                // entitlement's packs while a book of it remains).
+                if (installed.Any(b => (name.StartsWith(b, StringComparison.OrdinalIgnoreCase) || b.StartsWith(name, StringComparison.OrdinalIgnoreCase)) && Math.Abs(b.Length - name.Length) <= Math.Abs(prefix.Length - name.Length))) sameFolder = false;
                 if (sameFolder) File.Delete(file);
             }
         }

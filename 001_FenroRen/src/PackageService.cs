@@ -474,7 +474,8 @@ namespace FenroRen
                         var title = JsonFirst(item, "title", "bookTitle");
                         foreach (var f in Directory.GetFiles(AppPaths.Books, "*.ppbook"))
                         {
-                            var m = ReadBookManifest(f);
+                            BookManifest m;
+                            try { m = ReadBookManifest(f); } catch { continue; }
                             if (string.Equals(m.BookId, bookId, StringComparison.OrdinalIgnoreCase) || (!string.IsNullOrWhiteSpace(title) && string.Equals(m.BookTitle, title, StringComparison.OrdinalIgnoreCase)))
                             {
                                 bookId = m.BookId;

@@ -6,6 +6,9 @@ namespace ZenriRa;
 internal static class Program
 {
     private static string? LogFile;
+    // Each file this run has replaced or added, with its backup (null for an added file), so a
+    // failed update can be rolled back.
+    private static readonly List<(string Dest, string? Backup)> Applied = new();
 
     private static int Main(string[] args)
     {
@@ -69,9 +72,25 @@ internal static class Program
         catch (Exception ex)
         {
             Log("Smart update failed: " + ex);
+            RestoreBackups();
             Thread.Sleep(300);
             TryLaunch(targetQuick);
             return 1;
+        }
+    }
+
+    private static void RestoreBackups()
+    {
+        for (var i = Applied.Count - 1; i >= 0; i--)
+        {
+            var (dest, backup) = Applied[i];
+            try
+            {
+                if (backup != null) File.Copy(backup, dest, true);
+                else File.Delete(dest);
+                Log("Restored: " + dest);
+            }
+            catch (Exception ex) { Log("Restore failed for " + dest + ": " + ex.Message); }
         }
     }
 
@@ -156,12 +175,14 @@ internal static class Program
         var root = Path.GetFullPath(appRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Unsafe update file path.");
         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+        string? backup = null;
         if (File.Exists(dest))
         {
-            var backup = Path.Combine(backupRoot, relative.Replace('/', Path.DirectorySeparatorChar));
+            backup = Path.Combine(backupRoot, relative.Replace('/', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
             File.Copy(dest, backup, true);
         }
+        Applied.Add((dest, backup));
         File.Copy(source, dest, true);
         Log("Updated: " + relative);
     }

@@ -124,6 +124,21 @@ public class OfflineMediaTests
     }
 
     [Fact]
+    public void VideoStatusTakesNoPackOfAnotherBook()
+    {
+        TestKit.FreshAppData();
+        var packages = new PackageService(TestKit.ProgramFolder);
+        var pack = TestKit.Zip(new Dictionary<string, byte[]> { ["videos/123456789.mp4"] = new byte[] { 1 } });
+        var item = J(new { bookId = "t7", entitlementId = "T7-COURSE", offlineVideoPack = new { packId = "t7", videoCount = 3 } });
+
+        // The workbook's pack only begins with this book's id.
+        File.WriteAllBytes(Path.Combine(AppPaths.OfflineVideos, "t7-wb.ppvpack"), pack);
+        Assert.False(J(packages.OfflineVideoStatusForOnlineBook(item)).GetProperty("hasVideos").GetBoolean());
+        File.WriteAllBytes(Path.Combine(AppPaths.OfflineVideos, "t7.ppvpack"), pack);
+        Assert.Equal("t7", J(packages.OfflineVideoStatusForOnlineBook(item)).GetProperty("packId").GetString());
+    }
+
+    [Fact]
     public void InteractiveResponseServesOnlyFilesInsideTheBook()
     {
         var (packages, folder) = ExtractedBook("t6quiz", new() { ["index.html"] = "<html></html>", ["data/quiz.json"] = "{\"q\":1}" });

@@ -43,6 +43,29 @@ public class ZenriRaTests
     }
 
     [Fact]
+    public void AFailedUpdateRestoresTheFilesItHadReplaced()
+    {
+        var appDir = TestKit.TempFolder();
+        File.WriteAllText(Path.Combine(appDir, "main.txt"), "old");
+        // A file stands where the update's folder goes, so its file there can't be written.
+        File.WriteAllText(Path.Combine(appDir, "sub"), "a file");
+        var package = Path.Combine(TestKit.TempFolder(), "update.zip");
+        File.WriteAllBytes(package, TestKit.Zip(new Dictionary<string, byte[]>
+        {
+            ["main.txt"] = Encoding.UTF8.GetBytes("new"),
+            ["added.txt"] = Encoding.UTF8.GetBytes("added"),
+            ["sub/x.txt"] = Encoding.UTF8.GetBytes("x"),
+        }));
+
+        var (exit, log) = RunUpdater(appDir, package, TestKit.TempFolder());
+
+        Assert.Equal(1, exit);
+        Assert.Contains("Updated: main.txt", log);
+        Assert.Equal("old", File.ReadAllText(Path.Combine(appDir, "main.txt")));
+        Assert.False(File.Exists(Path.Combine(appDir, "added.txt")));
+    }
+
+    [Fact]
     public void WaitsForTheReaderToExitInsteadOfKillingIt()
     {
         var appDir = TestKit.TempFolder();
