@@ -517,9 +517,9 @@ public sealed partial class PackageService
         try { Directory.Delete(Path.Combine(AppPaths.GameRuntime, bookId), true); } catch { }
         try { Directory.Delete(Path.Combine(AppPaths.OfflineAudio, bookId), true); } catch { }
         DeleteVideoPacksForPrefix(bookId);
-        // The entitlement's video packs are deleted too, once no other installed book of the
-        // entitlement remains.
-        if (!string.Equals(licenceTarget.Id, bookId, StringComparison.OrdinalIgnoreCase) && !HasOtherLocalBooksForTarget(licenceTarget.Id, bookId))
+        // The entitlement's video packs are deleted too, but DeleteVideoPacksForPrefix keeps them
+        // while another installed book of the entitlement remains.
+        if (!string.Equals(licenceTarget.Id, bookId, StringComparison.OrdinalIgnoreCase))
             DeleteVideoPacksForPrefix(licenceTarget.Id);
         RemoveOnlineMeta(bookId);
         RemoveExtraMaterialsMetaForBook(bookId);
