@@ -225,27 +225,27 @@ public sealed class OnlineService
 
             // Paths may contain spaces, so each argument is passed separately.
             // The app cannot overwrite its own locked files while running.
-            // Hand off to a small native SmartUpdater.exe, which applies the app
+            // Hand off to the updater, ZenriRa.exe, which applies the app
             // ZIP payload and relaunches the app.
-            var info2 = new ProcessStartInfo
+            var updaterStart = new ProcessStartInfo
             {
                 FileName = updater,
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WorkingDirectory = appDir
             };
-            info2.ArgumentList.Add("--pid");
-            info2.ArgumentList.Add(Process.GetCurrentProcess().Id.ToString());
-            info2.ArgumentList.Add("--app-dir");
-            info2.ArgumentList.Add(appDir);
-            info2.ArgumentList.Add("--package");
-            info2.ArgumentList.Add(full);
-            info2.ArgumentList.Add("--exe");
-            info2.ArgumentList.Add(appExe);
-            info2.ArgumentList.Add("--backup-dir");
-            info2.ArgumentList.Add(backupDir);
-            info2.ArgumentList.Add("--log");
-            info2.ArgumentList.Add(updaterLog);
+            updaterStart.ArgumentList.Add("--pid");
+            updaterStart.ArgumentList.Add(Process.GetCurrentProcess().Id.ToString());
+            updaterStart.ArgumentList.Add("--app-dir");
+            updaterStart.ArgumentList.Add(appDir);
+            updaterStart.ArgumentList.Add("--package");
+            updaterStart.ArgumentList.Add(full);
+            updaterStart.ArgumentList.Add("--exe");
+            updaterStart.ArgumentList.Add(appExe);
+            updaterStart.ArgumentList.Add("--backup-dir");
+            updaterStart.ArgumentList.Add(backupDir);
+            updaterStart.ArgumentList.Add("--log");
+            updaterStart.ArgumentList.Add(updaterLog);
 
             try
             {
@@ -262,7 +262,7 @@ public sealed class OnlineService
             Process? started = null;
             try
             {
-                started = Process.Start(info2);
+                started = Process.Start(updaterStart);
                 File.AppendAllText(handoffLog, DateTimeOffset.UtcNow.ToString("o") + "  SmartUpdater process started: " + (started?.Id.ToString() ?? "unknown") + Environment.NewLine);
                 UpdateDebug("UPDATE_INSTALLER_START_RESULT", ("started", started != null), ("pid", started?.Id.ToString() ?? "unknown"));
             }

@@ -149,7 +149,7 @@ public sealed partial class PackageService
             var state = new VideoPackUrlState { owner = this, packFile = packFile, packId = packId, result = result };
             AddVideoPackUrl(id, rel, ref state);
         }
-        // P2 is tried first.
+        // PPVPACK2 is tried first.
         if (ProtectedVideoPack2Reader.IsPpVideoPack2(packFile))
             return ProtectedVideoPack2Reader.EnumerateMappings(packFile, packId, ReadEmbeddedPrivateKeyPem);
 
@@ -598,14 +598,14 @@ public sealed partial class PackageService
             foreach (var file in Directory.GetFiles(AppPaths.OfflineVideos, "*.ppvpack"))
             {
                 var name = Path.GetFileNameWithoutExtension(file);
-                var sameFolder =
+                var belongsToPrefix =
                     name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ||
                     prefix.StartsWith(name, StringComparison.OrdinalIgnoreCase);
                 // A pack whose name is as near to another installed book's id or licence target is
                 // that book's ("a1-wb" stays when "a1" is removed, "a1" when "a1-wb" is, and the
                 // entitlement's packs while a book of it remains).
-                if (installed.Any(b => (name.StartsWith(b, StringComparison.OrdinalIgnoreCase) || b.StartsWith(name, StringComparison.OrdinalIgnoreCase)) && Math.Abs(b.Length - name.Length) <= Math.Abs(prefix.Length - name.Length))) sameFolder = false;
-                if (sameFolder) File.Delete(file);
+                if (installed.Any(b => (name.StartsWith(b, StringComparison.OrdinalIgnoreCase) || b.StartsWith(name, StringComparison.OrdinalIgnoreCase)) && Math.Abs(b.Length - name.Length) <= Math.Abs(prefix.Length - name.Length))) belongsToPrefix = false;
+                if (belongsToPrefix) File.Delete(file);
             }
         }
         catch { }

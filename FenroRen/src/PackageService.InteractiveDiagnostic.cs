@@ -216,15 +216,15 @@ public sealed partial class PackageService
     /// <summary>
     /// Blank values are skipped and the rest are trimmed, so " a " and "a" count as one entry.
     /// </summary>
-    private static void AddTrimmedValue(string value, ref ValueSetState a)
+    private static void AddTrimmedValue(string value, ref ValueSetState state)
     {
-        if (!string.IsNullOrWhiteSpace(value)) a.set.Add(value.Trim());
+        if (!string.IsNullOrWhiteSpace(value)) state.set.Add(value.Trim());
     }
 
-    private static void AddSafeNameCandidate(string s, ref CandidateState a)
+    private static void AddSafeNameCandidate(string s, ref CandidateState state)
     {
         if (!string.IsNullOrWhiteSpace(s))
-            a.candidates.Add(AppPaths.SafeName(s.Trim()));
+            state.candidates.Add(AppPaths.SafeName(s.Trim()));
     }
 
 
@@ -232,16 +232,16 @@ public sealed partial class PackageService
     /// Adds a pair of URLs only when the normalized entry exists in the pack. Each one is
     /// registered both under the bare id and under "vimeo:" + id, so both lookup forms resolve.
     /// </summary>
-    private void AddVideoPackUrl(string id, string rel, ref VideoPackUrlState a)
+    private void AddVideoPackUrl(string id, string rel, ref VideoPackUrlState state)
     {
         if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(rel)) return;
         rel = NormalizeZipEntryPath(rel);
-        if (string.IsNullOrWhiteSpace(rel) || !VideoPackEntryExists(a.packFile, a.packId, rel)) return;
+        if (string.IsNullOrWhiteSpace(rel) || !VideoPackEntryExists(state.packFile, state.packId, rel)) return;
         // Each path segment is escaped separately so the "/" separators survive. Example: pack "p
         // 1", rel "a b/c.mp4" gives ".../p%201/a%20b/c.mp4".
-        var firstUrl = OfflineVideoUrl(a.packId, rel);
-        a.result.Add(new KeyValuePair<string,string>(id.Trim(), firstUrl));
-        a.result.Add(new KeyValuePair<string,string>("vimeo:" + id.Trim(), firstUrl));
+        var firstUrl = OfflineVideoUrl(state.packId, rel);
+        state.result.Add(new KeyValuePair<string,string>(id.Trim(), firstUrl));
+        state.result.Add(new KeyValuePair<string,string>("vimeo:" + id.Trim(), firstUrl));
     }
 
     private static string OfflineVideoUrl(string packId, string rel) =>

@@ -97,11 +97,11 @@ public sealed partial class PackageService
                         using var s = entry.Open();
                         using var doc = JsonDocument.Parse(s);
                         var root = doc.RootElement;
-                        var mid = JsonFirst(root, "packId", "id");
-                        var ent2 = JsonFirst(root, "entitlementId", "licenceId", "licenseId", "subjectId");
+                        var manifestPackId = JsonFirst(root, "packId", "id");
+                        var manifestEntitlementId = JsonFirst(root, "entitlementId", "licenceId", "licenseId", "subjectId");
                         // Manifest ids go through SafeName so they compare like the sanitized
                         // candidates.
-                        if ((!string.IsNullOrWhiteSpace(mid) && candidates.Contains(AppPaths.SafeName(mid))) || (!string.IsNullOrWhiteSpace(ent2) && candidates.Contains(AppPaths.SafeName(ent2))) || (!string.IsNullOrWhiteSpace(ent2) && candidates.Contains(AppPaths.SafeName(ent2 + "-VIDEOS"))))
+                        if ((!string.IsNullOrWhiteSpace(manifestPackId) && candidates.Contains(AppPaths.SafeName(manifestPackId))) || (!string.IsNullOrWhiteSpace(manifestEntitlementId) && candidates.Contains(AppPaths.SafeName(manifestEntitlementId))) || (!string.IsNullOrWhiteSpace(manifestEntitlementId) && candidates.Contains(AppPaths.SafeName(manifestEntitlementId + "-VIDEOS"))))
                         {
                             return pack;
                         }
@@ -363,9 +363,9 @@ public sealed partial class PackageService
         var tempZip = Path.Combine(Path.GetTempPath(), "ppvideo_" + Guid.NewGuid().ToString("N") + ".zip");
         try
         {
-            using (var out1 = new FileStream(tempZip, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var zipOut = new FileStream(tempZip, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                crypto.CopyTo(out1);
+                crypto.CopyTo(zipOut);
             }
         }
         catch { TryDelete(tempZip); throw; }
@@ -610,11 +610,11 @@ public sealed partial class PackageService
                 }
 
                 using var entryStream = entry.Open();
-                using var ms0 = new MemoryStream();
+                using var entryBytes = new MemoryStream();
                 // The whole entry is buffered before slicing, so range requests re-read the full
                 // video each time.
-                entryStream.CopyTo(ms0);
-                bytes = ms0.ToArray();
+                entryStream.CopyTo(entryBytes);
+                bytes = entryBytes.ToArray();
             }
 
             long total = bytes.Length;

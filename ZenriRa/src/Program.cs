@@ -12,13 +12,13 @@ internal static class Program
 
     private static int Main(string[] args)
     {
-        var targetQuick = Arg(args, "--exe");
+        var targetExeArg = Arg(args, "--exe");
         try
         {
             var pid = Arg(args, "--pid");
             var appDir = (Arg(args, "--app-dir") ?? "").TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var packageZip = Arg(args, "--package") ?? "";
-            var targetExe = targetQuick ?? "";
+            var targetExe = targetExeArg ?? "";
             var backupRoot = Arg(args, "--backup-dir") ?? Path.Combine(Path.GetTempPath(), "CymeZoSmartUpdateBackup");
             LogFile = Arg(args, "--log") ?? Path.Combine(Path.GetTempPath(), "ZenriRa.log");
 
@@ -74,7 +74,7 @@ internal static class Program
             Log("Smart update failed: " + ex);
             RestoreBackups();
             Thread.Sleep(300);
-            TryLaunch(targetQuick);
+            TryLaunch(targetExeArg);
             return 1;
         }
     }
